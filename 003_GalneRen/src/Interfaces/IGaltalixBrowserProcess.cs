@@ -1,0 +1,9 @@
+namespace GalneRen.Interfaces;
+
+public interface IGaltalixBrowserProcess
+{
+    /// <summary>
+    /// Maps a client's address and port, both as strings, to a process id.
+    /// </summary>
+    int FindRequestPid(string clientAddress, string clientPort);
+}
