@@ -3,7 +3,6 @@ using CefSharp.BrowserSubprocess;
 using CefSharp.OffScreen;
 using GaltalixBrowser.Services;
 using GaltalixCommon.Services;
-using GaltalixCommon.Utility;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using NLog;

@@ -3,6 +3,7 @@ using CefSharp.BrowserSubprocess;
 using CefSharp.Handler;
 using CefSharp.JavascriptBinding;
 using CefSharp.OffScreen;
+using GaltalixBrowser.Models;
 using GaltalixCommon.Models;
 using GaltalixCommon.Services;
 using Newtonsoft.Json;

@@ -98,13 +98,13 @@ namespace GaltalixBrowser.Services
                 // instead of skipping the message.
                 switch (pipeMessageRequest?.messageType)
                 {
-                    case PipeMessageType.Auth:
+                    case PipeMessageType.AUTH:
                         HandleAuthMessage(pipeMessageRequest);
                         break;
-                    case PipeMessageType.Ping:
+                    case PipeMessageType.PING:
                         HandlePingMessage();
                         break;
-                    case PipeMessageType.Logout:
+                    case PipeMessageType.LOGOUT:
                         // Break from while loop so that pipe client can exit
                         receiveMessages = false;
                         HandleLogoutMessage();
@@ -179,7 +179,7 @@ namespace GaltalixBrowser.Services
             lastPingReceived = DateTime.UtcNow;
 
             // Handle auth message requires auth success response to main process
-            SendMessageToServer(new PipeMessageResponse(PipeMessageType.Auth));
+            SendMessageToServer(new PipeMessageResponse(PipeMessageType.AUTH));
         }
 
         /// <summary>
@@ -201,16 +201,16 @@ namespace GaltalixBrowser.Services
                 // Stopping the loop here means the process exits after replying Restart instead of
                 // waiting for a logout.
                 receiveMessages = false;
-                SendMessageToServer(new PipeMessageResponse(PipeMessageType.Ping, PipeMessageResponseStatus.Restart));
+                SendMessageToServer(new PipeMessageResponse(PipeMessageType.PING, PipeMessageResponseStatus.EXIT));
             }
             else if (galtalixWebApp != default && galtalixWebApp.IsAuthLoading)
             {
                 logger.Debug($"Login request is being processed");
-                SendMessageToServer(new PipeMessageResponse(PipeMessageType.Ping, PipeMessageResponseStatus.AuthLoading));
+                SendMessageToServer(new PipeMessageResponse(PipeMessageType.PING, PipeMessageResponseStatus.ACCEPTED));
             }
             else if (galtalixWebApp != default && galtalixWebApp.IsWebrtcSdkActive(UserId))
             {
-                SendMessageToServer(new PipeMessageResponse(PipeMessageType.Ping));
+                SendMessageToServer(new PipeMessageResponse(PipeMessageType.PING));
                 // Reset first ping
                 if (!firstPingFailure.Equals(DateTime.MaxValue))
                 {
@@ -234,11 +234,11 @@ namespace GaltalixBrowser.Services
                 {
                     logger.Error("Ping error threshold reached, exiting the Galtalix browser process for userId: " + UserId);
                     receiveMessages = false;
-                    SendMessageToServer(new PipeMessageResponse(PipeMessageType.Ping, PipeMessageResponseStatus.Restart));
+                    SendMessageToServer(new PipeMessageResponse(PipeMessageType.PING, PipeMessageResponseStatus.EXIT));
                 }
                 else
                 {
-                    SendMessageToServer(new PipeMessageResponse(PipeMessageType.Ping, PipeMessageResponseStatus.Error));
+                    SendMessageToServer(new PipeMessageResponse(PipeMessageType.PING, PipeMessageResponseStatus.FAILURE));
                 }
 
                 // Save the first ping failure time
@@ -260,7 +260,7 @@ namespace GaltalixBrowser.Services
         private static void HandleLogoutMessage()
         {
             // Send logout success message back to core process
-            SendMessageToServer(new PipeMessageResponse(PipeMessageType.Logout));
+            SendMessageToServer(new PipeMessageResponse(PipeMessageType.LOGOUT));
 
             GaltalixWebApp galtalixWebApp = GaltalixWebApp.GetInstance();
             if (galtalixWebApp != default)

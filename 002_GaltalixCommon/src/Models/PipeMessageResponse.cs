@@ -18,7 +18,7 @@ namespace GaltalixCommon.Models
         public PipeMessageType messageType { get; set; }
         public PipeMessageResponseStatus status { get; set; }
 
-        public PipeMessageResponse(PipeMessageType messageType, PipeMessageResponseStatus status)
+        public PipeMessageResponse(PipeMessageType messageType, PipeMessageResponseStatus status = PipeMessageResponseStatus.SUCCESS)
         {
             this.messageType = messageType;
             this.status = status;

@@ -20,7 +20,7 @@ namespace GalneRen.Services
             {
                 ["galtalixId"] = galtalixId
             };
-            return new NativeMessageResponse(NativeMessageType.GaltalixId, NativeMessageStatus.success, "galtalixId is retrieved successfully", tempBody);
+            return new NativeMessageResponse(NativeMessageType.galtalixId, NativeMessageStatus.success, "galtalixId is retrieved successfully", tempBody);
         }
 
         public NativeMessageResponse Login(string jwt,
@@ -29,11 +29,11 @@ namespace GalneRen.Services
             var (status, errorMessage) = _sessionManagementService.HandleLogin(jwt, environment, domain, clientProcessId);
             if (status == 202 || status == 200)
             {
-                return new NativeMessageResponse(NativeMessageType.Login, NativeMessageStatus.success, errorMessage);
+                return new NativeMessageResponse(NativeMessageType.login, NativeMessageStatus.success, errorMessage);
             }
             else
             {
-                return new NativeMessageResponse(NativeMessageType.Login, NativeMessageStatus.failure, errorMessage);
+                return new NativeMessageResponse(NativeMessageType.login, NativeMessageStatus.failure, errorMessage);
             }
         }
 
@@ -42,11 +42,11 @@ namespace GalneRen.Services
             var (status, errorMessage) = _sessionManagementService.HandlePing(userId);
             if (status == 202 || status == 200)
             {
-                return new NativeMessageResponse(NativeMessageType.Ping, NativeMessageStatus.success, errorMessage);
+                return new NativeMessageResponse(NativeMessageType.ping, NativeMessageStatus.success, errorMessage);
             }
             else
             {
-                return new NativeMessageResponse(NativeMessageType.Ping, NativeMessageStatus.failure, errorMessage);
+                return new NativeMessageResponse(NativeMessageType.ping, NativeMessageStatus.failure, errorMessage);
             }
         }
 
@@ -55,11 +55,11 @@ namespace GalneRen.Services
             var (status, errorMessage) = _sessionManagementService.HandleLogout(userId);
             if (status == 200)
             {
-                return new NativeMessageResponse(NativeMessageType.Logout, NativeMessageStatus.success, errorMessage);
+                return new NativeMessageResponse(NativeMessageType.logout, NativeMessageStatus.success, errorMessage);
             }
             else
             {
-                return new NativeMessageResponse(NativeMessageType.Logout, NativeMessageStatus.failure, errorMessage);
+                return new NativeMessageResponse(NativeMessageType.logout, NativeMessageStatus.failure, errorMessage);
             }
         }
 
@@ -69,7 +69,7 @@ namespace GalneRen.Services
             {
                 ["version"] = GaltalixCommon.Models.Version.GetInstance().galtalixVersion
             };
-            return new NativeMessageResponse(NativeMessageType.Version, NativeMessageStatus.success, "Version retrieved successfully", tempBody);
+            return new NativeMessageResponse(NativeMessageType.version, NativeMessageStatus.success, "Version retrieved successfully", tempBody);
         }
     }
 }

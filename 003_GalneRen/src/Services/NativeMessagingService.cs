@@ -228,10 +228,10 @@ namespace GalneRen.Services
             {
                 switch (request.type)
                 {
-                    case NativeMessageType.GaltalixId:
+                    case NativeMessageType.galtalixId:
                         return _messageHandler.GaltalixId();
 
-                    case NativeMessageType.Login:
+                    case NativeMessageType.login:
                         return _messageHandler.Login(
                             request.body["jwt"],
                             request.body["environment"],
@@ -239,13 +239,13 @@ namespace GalneRen.Services
                             int.Parse(request.body["processId"])
                         );
 
-                    case NativeMessageType.Ping:
+                    case NativeMessageType.ping:
                         return _messageHandler.Ping(request.body["userId"]);
 
-                    case NativeMessageType.Logout:
+                    case NativeMessageType.logout:
                         return _messageHandler.Logout(request.body["userId"]);
 
-                    case NativeMessageType.Version:
+                    case NativeMessageType.version:
                         return _messageHandler.Version();
 
                     default:

@@ -3,7 +3,6 @@ using GaltalixCommon.Models;
 using GaltalixCommon.Services;
 using GalneRen.Models;
 using NLog;
-using ILogger = GaltalixCommon.Interfaces.ILogger;
 
 namespace GalneRen.Services
 {

@@ -182,7 +182,7 @@ namespace CalbeRio.Services
                 }
 
 
-                if (deserializedRequest.type == NativeMessageType.authenticationRequest)
+                if (deserializedRequest.type == NativeMessageType.login)
                 {
                     string jwtToken = deserializedRequest.body["jwt"];
                     string environment = deserializedRequest.body["environment"];
@@ -214,7 +214,7 @@ namespace CalbeRio.Services
                 _logger.Info("Received response from GALTALIX Pipe Server: {Message}", responseMessage);
 
                 // exit app if user log out
-                if (deserializedRequest.type == NativeMessageType.logOutRequest)
+                if (deserializedRequest.type == NativeMessageType.logout)
                 {
                     if (_uploadToSumo)
                     {
