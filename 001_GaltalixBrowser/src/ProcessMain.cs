@@ -22,6 +22,13 @@ namespace GaltalixBrowser
         private static readonly Logger logger = NLog.LogManager.Setup()
     .LoadConfigurationFromFile("nlog.main.config")
     .GetCurrentClassLogger();
+
+        // An explicit static constructor makes the runtime run the initializer above before Main,
+        // instead of at the first use of the logger.
+        static ProcessMain()
+        {
+        }
+
         public static int Main(string[] args)
         {
             // An empty userId property is pushed first so that messages logged before the user id

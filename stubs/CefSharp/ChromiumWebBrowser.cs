@@ -134,7 +134,7 @@ namespace CefSharp.OffScreen
                 string memberName = converter?.ConvertToJavascript(method.Name) ?? method.Name;
                 jsObject.Set(memberName, new ClrFunction(pageEngine, memberName, (_, args) =>
                 {
-                    object result = method.Invoke(bound, args.Select(arg => arg.ToObject()).ToArray());
+                    object result = method.Invoke(bound, BindingFlags.DoNotWrapExceptions, null, args.Select(arg => arg.ToObject()).ToArray(), null);
                     return new JsonParser(pageEngine).Parse(JsonSerializer.Serialize(result, converter != null ? camelCase : null));
                 }));
             }

@@ -1,0 +1,57 @@
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using GaltalixCommon.Models;
+using Xunit;
+
+namespace Galtalix.Tests;
+
+public class CalbeRioTests
+{
+    private static void WriteFrame(Stream stream, string json)
+    {
+        byte[] message = Encoding.UTF8.GetBytes(json);
+        stream.Write(BitConverter.GetBytes(message.Length).Concat(message).ToArray());
+        stream.Flush();
+    }
+
+    private static string ReadFrame(Stream stream)
+    {
+        byte[] length = new byte[4];
+        stream.ReadExactly(length);
+        byte[] message = new byte[BitConverter.ToInt32(length)];
+        stream.ReadExactly(message);
+        return Encoding.UTF8.GetString(message);
+    }
+
+    [Fact]
+    public async Task RelaysEachFramedMessageAddsItsPidToLoginAndExitsAfterLogout()
+    {
+        using var pipe = new NamedPipeServerStream(CommonConstants.NATIVE_MESSAGING_PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var calbeRio = Programs.Start("CalbeRio", Array.Empty<string>(), redirectInput: true);
+        try
+        {
+            Stream stdin = calbeRio.StandardInput.BaseStream, stdout = calbeRio.StandardOutput.BaseStream;
+            WriteFrame(stdin, """{"type":"login","body":{"userId":"u1","jwt":"t","environment":"galtalix.test","domain":"localhost"}}""");
+            await pipe.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            var reader = new StreamReader(pipe);
+            var writer = new StreamWriter(pipe) { AutoFlush = true };
+
+            var login = JsonSerializer.Deserialize<NativeMessageRequest>(await reader.ReadLineAsync());
+            Assert.Equal(NativeMessageType.login, login.type);
+            Assert.Equal(calbeRio.Id.ToString(), login.body["processId"]);
+            await writer.WriteLineAsync("""{"type":"login","status":"success","message":"accepted","body":null}""");
+            Assert.Equal("""{"type":"login","status":"success","message":"accepted","body":null}""", ReadFrame(stdout));
+
+            WriteFrame(stdin, """{"type":"logout","body":{"userId":"u1"}}""");
+            Assert.Equal("""{"type":"logout","body":{"userId":"u1"}}""", await reader.ReadLineAsync());
+            await writer.WriteLineAsync("""{"type":"logout","status":"success","message":"done","body":null}""");
+            Assert.Equal("""{"type":"logout","status":"success","message":"done","body":null}""", ReadFrame(stdout));
+            Assert.True(calbeRio.WaitForExit(10000));
+        }
+        finally
+        {
+            Programs.Stop(calbeRio);
+        }
+    }
+}
