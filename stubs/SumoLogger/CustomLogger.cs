@@ -58,6 +58,7 @@ namespace SumoLogger
         {
             private readonly string processName;
             private readonly List<string> pending = new List<string>();
+            private readonly HashSet<string> pendingUsers = new HashSet<string>();
             private readonly Timer timer;
 
             public UploadTarget(string processName, TimeSpan interval)
@@ -65,34 +66,34 @@ namespace SumoLogger
                 this.processName = processName;
                 Layout = "${longdate} ${level:uppercase=true} ${logger} [${scopeproperty:userId}] ${message} ${exception}";
                 timer = new Timer(_ => Upload(), null, interval, interval);
+                // What is still pending goes up as the process ends, however it ends.
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => Upload();
             }
 
             protected override void Write(LogEventInfo logEvent)
             {
-                lock (pending) { pending.Add(RenderLogEvent(Layout, logEvent)); }
-            }
-
-            protected override void CloseTarget()
-            {
-                timer.Dispose();
-                Upload();
-                base.CloseTarget();
+                lock (pending)
+                {
+                    pending.Add(RenderLogEvent(Layout, logEvent));
+                    pendingUsers.UnionWith(usersByProcess.Where(user => user.Key.StartsWith(processName + "|")).Select(user => user.Value));
+                }
             }
 
             private void Upload()
             {
+                string header;
                 string[] events;
                 lock (pending)
                 {
+                    if (pending.Count == 0) return;
+                    header = $"--- upload {DateTime.UtcNow:O} process={processName} version={galtalixVersion} users={string.Join(",", pendingUsers)} events={pending.Count}";
                     events = pending.ToArray();
                     pending.Clear();
+                    pendingUsers.Clear();
                 }
-                if (events.Length == 0) return;
-                string users = string.Join(",", usersByProcess.Where(user => user.Key.StartsWith(processName + "|")).Select(user => user.Value));
                 string folder = Path.Combine(AppContext.BaseDirectory, "logs");
                 Directory.CreateDirectory(folder);
-                File.AppendAllLines(Path.Combine(folder, $"sumo-{processName}.log"),
-                    events.Prepend($"--- upload {DateTime.UtcNow:O} process={processName} version={galtalixVersion} users={users} events={events.Length}"));
+                File.AppendAllLines(Path.Combine(folder, $"sumo-{processName}.log"), events.Prepend(header));
             }
         }
     }
