@@ -76,6 +76,23 @@ public class GaltalixBrowserTests : IClassFixture<WebAppServer>
         }
     }
 
+    [Fact]
+    public void ASubprocessWithValidArgumentsIsHandedToSelfHost()
+    {
+        var subprocess = Programs.Start("GaltalixBrowser", new[] { "--type=renderer", "--lang=en-US", "--device-scale-factor=1.25" });
+        try
+        {
+            string output = subprocess.StandardOutput.ReadToEnd();
+            Assert.True(subprocess.WaitForExit(10000));
+            Assert.Contains("Self host exit code: 0", output);
+            Assert.DoesNotContain("Initializing CEF", output);
+        }
+        finally
+        {
+            Programs.Stop(subprocess);
+        }
+    }
+
     [Theory]
     [InlineData("Invalid user id", "not-a-user-id")]
     [InlineData("Invalid Sub Process type", "--type=bogus", "--lang=en-US")]

@@ -24,6 +24,13 @@ public static class Programs
         return Process.Start(startInfo);
     }
 
+    public static string StandInFolder(string name)
+    {
+        string folder = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(folder, "Galtalix.sln"))) folder = Path.GetDirectoryName(folder);
+        return Path.Combine(folder, "stubs", name);
+    }
+
     public static void Stop(Process process)
     {
         if (!process.HasExited) process.Kill(true);
@@ -42,17 +49,22 @@ public sealed class WebAppServer : IDisposable
     public string Domain { get; }
     public string Certificate { get; }
 
-    public WebAppServer()
+    public WebAppServer() : this(null)
+    {
+    }
+
+    /// <summary>
+    /// folder: a copy of stubs/webapp to serve instead of the repository's own.
+    /// </summary>
+    internal WebAppServer(string folder)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        string folder = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(folder, "Galtalix.sln"))) folder = Path.GetDirectoryName(folder);
         var startInfo = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (string argument in new[] { Path.Combine(folder, "stubs", "webapp", "server.py"), "--port", port.ToString(), "--delay", "2" })
+        foreach (string argument in new[] { Path.Combine(folder ?? Programs.StandInFolder("webapp"), "server.py"), "--port", port.ToString(), "--delay", "2" })
             startInfo.ArgumentList.Add(argument);
         server = Process.Start(startInfo);
         string line;

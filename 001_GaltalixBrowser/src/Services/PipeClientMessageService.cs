@@ -198,7 +198,7 @@ namespace GaltalixBrowser.Services
             {
                 logger.Error($"Last ping received is more than {NO_PING_THRESHOLD_MINUTES} minutes, system might " +
                     $"have been in sleep mode. Exiting the galtalix browser process for userId: {UserId}");
-                // Stopping the loop here means the process exits after replying Restart instead of
+                // Stopping the loop here means the process exits after replying EXIT instead of
                 // waiting for a logout.
                 receiveMessages = false;
                 SendMessageToServer(new PipeMessageResponse(PipeMessageType.PING, PipeMessageResponseStatus.EXIT));
