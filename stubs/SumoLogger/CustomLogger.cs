@@ -38,17 +38,13 @@ namespace SumoLogger
             usersByProcess[processName + "|" + userId] = userId + "@" + environment;
         }
 
-        public static void RemoveLogUser(string userId)
-        {
-            foreach (string key in usersByProcess.Keys.Where(key => key.EndsWith("|" + userId)))
-            {
-                usersByProcess.TryRemove(key, out _);
-            }
-        }
+        public static void RemoveLogUser(string userId) => RemoveAssociations(key => key.EndsWith("|" + userId));
 
-        public static void RemoveProcessAssociatedLogUser(string processName)
+        public static void RemoveProcessAssociatedLogUser(string processName) => RemoveAssociations(key => key.StartsWith(processName + "|"));
+
+        private static void RemoveAssociations(Func<string, bool> match)
         {
-            foreach (string key in usersByProcess.Keys.Where(key => key.StartsWith(processName + "|")))
+            foreach (string key in usersByProcess.Keys.Where(match))
             {
                 usersByProcess.TryRemove(key, out _);
             }
