@@ -97,9 +97,8 @@ namespace GaltalixBrowser
                 {
                     logger.Error($"Subprocess exiting due to following exception : {e}");
                 }
-                // A failure still returns 0, so callers cannot tell a failed run from a normal
-                // exit by the exit code.
-                return 0;
+                // A failure returns 1, as the argument checks above do, so callers can tell it apart.
+                return 1;
             }
             finally
             {

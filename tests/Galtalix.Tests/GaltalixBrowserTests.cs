@@ -95,6 +95,7 @@ public class GaltalixBrowserTests : IClassFixture<WebAppServer>
 
     [Theory]
     [InlineData("Invalid user id", "not-a-user-id")]
+    [InlineData("Invalid user id", "x12345678-abcd-abcd-abcd-123456789012y")]
     [InlineData("Invalid Sub Process type", "--type=bogus", "--lang=en-US")]
     [InlineData("Invalid command line argument passed", "--type=renderer", "--gpu-device-id=1;calc")]
     public void BadArgumentsEndTheRunBeforeCefStarts(string error, params string[] arguments)

@@ -19,9 +19,9 @@ namespace GaltalixBrowser.Services
 
         public static bool IsValidUserId(string arg)
         {
-            // The pattern has no anchors, so it matches anywhere in the string. For example,
-            // "x12345678-abcd-abcd-abcd-123456789012y" passes.
-            var uuidRegex = new Regex("[a-zA-Z0-9]{8}\\-[a-zA-Z0-9]{4}\\-[a-zA-Z0-9]{4}\\-[a-zA-Z0-9]{4}\\-[a-zA-Z0-9]{12}");
+            // The pattern is anchored, so the whole argument must be the id. For example,
+            // "x12345678-abcd-abcd-abcd-123456789012y" fails.
+            var uuidRegex = new Regex("^[a-zA-Z0-9]{8}\\-[a-zA-Z0-9]{4}\\-[a-zA-Z0-9]{4}\\-[a-zA-Z0-9]{4}\\-[a-zA-Z0-9]{12}$");
             return uuidRegex.IsMatch(arg);
         }
         public static bool IsSanitizedInput(string arg)

@@ -24,6 +24,7 @@ namespace GaltalixBrowser.Services
         private static NLog.Logger logger = LogManager.GetCurrentClassLogger();
         private CefSharp.OffScreen.ChromiumWebBrowser browser;
         private bool isAuthLoading;
+        private string authDataScript;
         private static readonly Configurations configurations = GaltalixCommon.Services.Configurations.GetInstance();
         public string Domain { get { return this.domain; } set { this.domain = value; } }
         public CefSharp.OffScreen.ChromiumWebBrowser Browser { get { return this.browser; } set { this.browser = value; } }
@@ -166,11 +167,11 @@ namespace GaltalixBrowser.Services
             logger.Debug("Setting auth in galtalix-webapp");
             IsAuthLoading = true;
             string script = $"window.SelrebexCloudBackgroundAssistant.setAuthData({JsonConvert.ToString(jwt, '\'')}, {JsonConvert.ToString(environment, '\'')}, {JsonConvert.ToString(userId, '\'')}, {JsonConvert.ToString(galtalixVersion, '\'')});";
+            authDataScript = script;
             try
             {
-                // The first time, the call waits for the page to finish loading. The handler is
-                // never removed, so the script runs again after every later load, including
-                // reloads.
+                // The first time, the call waits for the page to finish loading. The handler stays,
+                // so after every later load, including reloads, it sets the latest auth data again.
                 if (firstTime)
                 {
                     this.Browser.LoadingStateChanged += (sender, args) =>
@@ -178,7 +179,7 @@ namespace GaltalixBrowser.Services
                         if (!args.IsLoading) {
                             // The task is not awaited, so script errors are logged inside
                             // ExecuteJavaScriptAsync and never reach this catch block.
-                            InvokeSetAuthDataScript(script);
+                            InvokeSetAuthDataScript(authDataScript);
                         }
                     };
                 }

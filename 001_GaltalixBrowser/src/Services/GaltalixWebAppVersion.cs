@@ -1,4 +1,5 @@
 using GaltalixCommon.Services;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using System;
@@ -24,15 +25,14 @@ namespace GaltalixBrowser.Services
             try //Error handling for requests
             {
                 // Calling .Result blocks the thread and wraps failures in an AggregateException.
-                // Malformed JSON throws a JsonReaderException, which the filter below does not
-                // catch.
+                // Malformed JSON throws a JsonReaderException.
                 JObject obj = JObject.Parse(client.GetStringAsync(GaltalixWebappVersionUrl).Result);
                 return obj;
             }
-            catch (Exception e) when (e is TaskCanceledException || e is AggregateException || e is HttpRequestException)
+            catch (Exception e) when (e is TaskCanceledException || e is AggregateException || e is HttpRequestException || e is JsonReaderException)
             {
                 logger.Error($"Facing exception while getting galtalix-webapp version {e}");
-                // The caller gets null on network failure or timeout and must check for it.
+                // The caller gets null on network failure, timeout or malformed JSON and must check for it.
                 return null;
             }
         }

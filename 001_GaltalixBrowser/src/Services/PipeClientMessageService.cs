@@ -277,6 +277,10 @@ namespace GaltalixBrowser.Services
                         galtalixWebApp.DisconnectWebrtcSdk(UserId);
                         break;
                     }
+                    else if (!galtalixWebApp.IsAuthLoading)
+                    {
+                        break;
+                    }
                     else
                     {
                         Task.Delay(500).Wait();
