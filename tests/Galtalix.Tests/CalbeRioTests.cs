@@ -8,10 +8,17 @@ namespace Galtalix.Tests;
 
 public class CalbeRioTests
 {
-    private static void WriteFrame(Stream stream, string json)
+    /// <summary>
+    /// Writes the frame in two parts, with a pause between them, when split is set.
+    /// </summary>
+    private static void WriteFrame(Stream stream, string json, bool split = false)
     {
-        byte[] message = Encoding.UTF8.GetBytes(json);
-        stream.Write(BitConverter.GetBytes(message.Length).Concat(message).ToArray());
+        byte[] frame = BitConverter.GetBytes(Encoding.UTF8.GetByteCount(json)).Concat(Encoding.UTF8.GetBytes(json)).ToArray();
+        int first = split ? frame.Length / 2 : frame.Length;
+        stream.Write(frame, 0, first);
+        stream.Flush();
+        Thread.Sleep(split ? 300 : 0);
+        stream.Write(frame, first, frame.Length - first);
         stream.Flush();
     }
 
@@ -32,10 +39,15 @@ public class CalbeRioTests
         try
         {
             Stream stdin = calbeRio.StandardInput.BaseStream, stdout = calbeRio.StandardOutput.BaseStream;
-            WriteFrame(stdin, """{"type":"login","body":{"userId":"u1","jwt":"t","environment":"galtalix.test","domain":"localhost"}}""");
+            WriteFrame(stdin, """{"type":"version","body":{}}""");
             await pipe.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(30));
             var reader = new StreamReader(pipe);
             var writer = new StreamWriter(pipe) { AutoFlush = true };
+            Assert.Equal("""{"type":"version","body":{}}""", await reader.ReadLineAsync());
+            await writer.WriteLineAsync("""{"type":"version","status":"success","message":"v","body":{"version":"1.0.0"}}""");
+            Assert.Equal("""{"type":"version","status":"success","message":"v","body":{"version":"1.0.0"}}""", ReadFrame(stdout));
+
+            WriteFrame(stdin, """{"type":"login","body":{"userId":"u1","jwt":"t","environment":"galtalix.test","domain":"localhost"}}""", split: true);
 
             var login = JsonSerializer.Deserialize<NativeMessageRequest>(await reader.ReadLineAsync());
             Assert.Equal(NativeMessageType.login, login.type);

@@ -28,8 +28,8 @@ namespace CalbeRio.Services
         private StreamReader? _pipeReader;
         private StreamWriter? _pipeWriter;
         /// <summary>
-        /// Static, so the user id is captured from the first request only, even if another Worker
-        /// were created.
+        /// Static, so the user id is captured from the first request that carries one only, even if
+        /// another Worker were created.
         /// </summary>
         private static bool firstTime = true;
         private readonly bool _uploadToSumo;
@@ -92,9 +92,8 @@ namespace CalbeRio.Services
             _logger.Debug("Reading message from stdin");
             // Read the 4-byte length
             byte[] lengthBuffer = new byte[4];
-            // A single ReadAsync may return fewer than 4 bytes even on a healthy stream; that case
-            // is treated as an error here, not retried.
-            var lengthReadTask = _ioStreams.Stdin.ReadAsync(lengthBuffer, 0, 4);
+            // Reads on until all 4 bytes have arrived; fewer come back only at the end of input.
+            var lengthReadTask = _ioStreams.Stdin.ReadAtLeastAsync(lengthBuffer, 4, throwOnEndOfStream: false).AsTask();
             // The timed-out read is not cancelled; it stays pending, which is harmless only
             // because the process exits right after.
             if (await Task.WhenAny(lengthReadTask, Task.Delay(TimeSpan.FromSeconds(STDIN_READ_TIMEOUT_SECONDS))) != lengthReadTask)
@@ -125,7 +124,8 @@ namespace CalbeRio.Services
 
             // Read the JSON message
             byte[] messageBuffer = new byte[messageLength];
-            var messageReadTask = _ioStreams.Stdin.ReadAsync(messageBuffer, 0, messageLength);
+            // A large message arrives in several chunks, so this reads on until the whole length is in.
+            var messageReadTask = _ioStreams.Stdin.ReadAtLeastAsync(messageBuffer, messageLength, throwOnEndOfStream: false).AsTask();
             if (await Task.WhenAny(messageReadTask, Task.Delay(TimeSpan.FromSeconds(STDIN_READ_TIMEOUT_SECONDS))) != messageReadTask)
             {
                 throw new TimeoutException("Reading JSON message from stdin timed out.");
@@ -172,10 +172,9 @@ namespace CalbeRio.Services
                 var deserializedRequest = JsonSerializer.Deserialize<NativeMessageRequest>(message);
                 if (deserializedRequest is null) { return (responseMessage, false); }
 
-                if (firstTime)
+                // A request without a userId (e.g. version) is relayed as it is.
+                if (firstTime && deserializedRequest.body.ContainsKey(USER_ID_KEY))
                 {
-                    // Throws KeyNotFoundException if the first message has no userId; the catch in
-                    // ExecuteAsync handles that and exits.
                     userId = deserializedRequest.body[USER_ID_KEY];
                     firstTime = false;
                     ScopeContext.PushProperty(USER_ID_KEY, userId);
