@@ -79,7 +79,7 @@ public class AppMain
         try
         {
             // Only the first processor entry is read, because all cores report the same name.
-            RegistryKey? cpuKey = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0\");
+            using RegistryKey? cpuKey = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0\");
             if (cpuKey != null)
             {
                 object? cpuName = cpuKey.GetValue("ProcessorNameString");

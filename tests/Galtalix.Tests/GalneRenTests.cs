@@ -7,6 +7,7 @@ using GalneRen.Services;
 using GaltalixCommon.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -82,6 +83,44 @@ public class GalneRenTests
     }
 
     [Fact]
+    public async Task RequestsForOneUserTakeTurnsOnItsPipe()
+    {
+        string userId = Guid.NewGuid().ToString();
+        Session.UserIdToPipe.TryAdd(userId, PipeServerMessageService.StartPipeServer(userId));
+        bool overlapped = false;
+        var helper = Task.Run(async () =>
+        {
+            using var client = new NamedPipeClientStream(".", userId, PipeDirection.InOut, PipeOptions.Asynchronous);
+            client.Connect(5000);
+            var reader = new StreamReader(client);
+            var writer = new StreamWriter(client) { AutoFlush = true };
+            var next = reader.ReadLineAsync();
+            for (int i = 0; i < 2; i++)
+            {
+                var request = JsonSerializer.Deserialize<PipeMessageRequest>(await next);
+                // No other request may come while this one is unanswered.
+                next = reader.ReadLineAsync();
+                overlapped |= await Task.WhenAny(next, Task.Delay(1000)) == next;
+                writer.WriteLine(JsonSerializer.Serialize(new PipeMessageResponse(request.messageType)));
+            }
+        });
+        try
+        {
+            var ping = Task.Run(() => PipeServerMessageService.SendAndReceiveMessage(new PipeMessageRequest(PipeMessageType.PING, userId)));
+            var logout = Task.Run(() => PipeServerMessageService.SendAndReceiveMessage(new PipeMessageRequest(PipeMessageType.LOGOUT, userId)));
+
+            Assert.Equal(PipeMessageType.PING, (await ping).messageType);
+            Assert.Equal(PipeMessageType.LOGOUT, (await logout).messageType);
+            await helper;
+            Assert.False(overlapped);
+        }
+        finally
+        {
+            Session.CleanUpUserSession(userId);
+        }
+    }
+
+    [Fact]
     public async Task LogoutEndsTheSession()
     {
         string userId = Guid.NewGuid().ToString();
@@ -127,6 +166,37 @@ public class GalneRenTests
 
         Assert.Equal(type, service.ProcessMessage(request).type.ToString());
         Assert.Equal(new[] { call }, handler.Calls);
+    }
+
+    private class ErrorCountingLogger : ILogger<NativeMessagingService>
+    {
+        public int Errors;
+
+        public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+        {
+            if (logLevel == LogLevel.Error) Interlocked.Increment(ref Errors);
+        }
+    }
+
+    [Fact]
+    public async Task APipeThatFailsToOpenGivesItsClientSlotBack()
+    {
+        // On Linux the pipe's access rules cannot be set, so every pipe fails to open here.
+        var logger = new ErrorCountingLogger();
+        var service = new NativeMessagingService(logger, new RecordingHandler());
+
+        await service.StartAsync(CancellationToken.None);
+        try
+        {
+            // Ten slots: were they kept, the eleventh try would wait 30 s for one.
+            Assert.True(SpinWait.SpinUntil(() => logger.Errors > 10, 5000));
+        }
+        finally
+        {
+            await service.StopAsync(CancellationToken.None);
+        }
     }
 
     private class NoPidProcess : IGaltalixBrowserProcess

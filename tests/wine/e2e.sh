@@ -45,7 +45,7 @@ wait_for 600 'grep -qs "Waiting for new client connection" "$logs/GalneRen.log"'
 jwt=$(python3 -c 'import base64, json, sys; p = json.dumps({"userId": sys.argv[1], "userName": "e2e", "orgId": "e2e-org", "exp": 1900000000}); print("eyJhbGciOiJub25lIn0." + base64.urlsafe_b64encode(p.encode()).decode().rstrip("=") + ".sig")' "$user")
 body="\"userId\":\"$user\""
 timeout 180 python3 "$top/stubs/edge/edge.py" "$top/install" \
-  "{\"type\":\"galtalixId\",\"body\":{$body}}" "{\"type\":\"galtalixId\",\"body\":{$body}}" "{\"type\":\"version\",\"body\":{$body}}" \
+  "{\"type\":\"galtalixId\",\"body\":{$body}}" "{\"type\":\"galtalixId\",\"body\":{$body}}" "{\"type\":\"version\",\"body\":{}}" \
   "{\"type\":\"login\",\"body\":{$body,\"jwt\":\"$jwt\",\"environment\":\"galtalix.test\",\"domain\":\"localhost:8443\"}}" \
   "{\"type\":\"ping\",\"body\":{$body}}" "{\"type\":\"logout\",\"body\":{$body}}" > "$work/replies" 2> "$work/edge.err"
 cat "$work/replies"

@@ -1,5 +1,8 @@
 namespace GalneRen.Interfaces;
 
+/// <summary>
+/// Wrapper around the GaltalixBrowserProcess
+/// </summary>
 public interface IGaltalixBrowserProcess
 {
     /// <summary>

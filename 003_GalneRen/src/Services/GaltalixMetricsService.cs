@@ -65,10 +65,8 @@ public class GaltalixMetricsService
     public static string GetCommunicationMode()
     {
         string communicationMode = Configurations.GetInstance().CommunicationMode;
-        // The comparison is case-sensitive here, while GaltalixServer.Start ignores case. A mode in
-        // different casing is therefore reported as loopback, even though the edge server was
-        // started.
-        if(communicationMode.Equals(CommonConstants.EDGE_EXTENSION_MODE))
+        // Case is ignored, as GaltalixServer.Start does when it picks the server.
+        if(communicationMode.Equals(CommonConstants.EDGE_EXTENSION_MODE, StringComparison.InvariantCultureIgnoreCase))
         {
             return CommonConstants.EDGE_EXTENSION_MODE;
         }

@@ -44,12 +44,14 @@ namespace GalneRen.Services
         {
             while (!cancellationToken.IsCancellationRequested)
             {
+                bool acquired = false;
+                NamedPipeServerStream? server = null;
                 try
                 {
                     _logger.LogDebug("Inside AcceptClientsAsync");
 
                     // Wait for an available connection slot.
-                    bool acquired = await _clientSemaphore.WaitAsync(TimeSpan.FromSeconds(30), cancellationToken);
+                    acquired = await _clientSemaphore.WaitAsync(TimeSpan.FromSeconds(30), cancellationToken);
                     if (!acquired)
                     {
                         _logger.LogWarning("Max clients reached - {MaxClients}. Waiting for available slot...", MaxClients);
@@ -98,7 +100,7 @@ namespace GalneRen.Services
                     }
 
                     // Create a named pipe server stream using the provided pipe name. This will be used to communicate with native messaging clients.
-                    var server = NamedPipeServerStreamAcl.Create(CommonConstants.NATIVE_MESSAGING_PIPE_NAME,
+                    server = NamedPipeServerStreamAcl.Create(CommonConstants.NATIVE_MESSAGING_PIPE_NAME,
                         PipeDirection.InOut, MaxClients, PipeTransmissionMode.Message, PipeOptions.Asynchronous,
                         1024, 1024,
                         pipeSecurity, System.IO.HandleInheritability.None);
@@ -122,6 +124,9 @@ namespace GalneRen.Services
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Error while accepting client connection.");
+                    // No handler took the pipe, so its stream and its slot are given back here.
+                    DisposePipeStream(server);
+                    if (acquired) _clientSemaphore.Release();
                 }
             }
         }
@@ -162,11 +167,12 @@ namespace GalneRen.Services
                         }
                         else
                         {
-                            userId = request.body["userId"];
+                            // Only some requests carry a userId; the last one seen stays.
+                            userId = request.body.GetValueOrDefault("userId", userId);
                         }
 
                         var response = JsonSerializer.Serialize(ProcessMessage(request));
-                        NLog.ScopeContext.PushProperty("userId", userId);
+                        using var userIdScope = NLog.ScopeContext.PushProperty("userId", userId);
                         if (!server.IsConnected)
                         {
                             _logger.LogWarning("Client disconnected for userId {userId} before response could be sent.", userId ?? "undefined");

@@ -54,8 +54,12 @@ namespace GalneRen.Services
                     if (pipeServer.IsConnected)
                     {
                         pipeServerReaderWriter.isClientConnectedAtLeastOnce = true;
-                        SendMessageToClient(writer, serializedMessage, pipeMessageRequest);
-                        pipeMessageResponse = ReceiveMessageFromClient(pipeServerReaderWriter, pipeMessageRequest.userId);
+                        // One request at a time on the user's pipe, so each caller reads its own response.
+                        lock (pipeServerReaderWriter)
+                        {
+                            SendMessageToClient(writer, serializedMessage, pipeMessageRequest);
+                            pipeMessageResponse = ReceiveMessageFromClient(pipeServerReaderWriter, pipeMessageRequest.userId);
+                        }
                         break; // Exit the loop if connected
                     }
 
