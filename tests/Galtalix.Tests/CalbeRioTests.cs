@@ -13,11 +13,15 @@ public class CalbeRioTests
     /// </summary>
     private static void WriteFrame(Stream stream, string json, bool split = false)
     {
-        byte[] frame = BitConverter.GetBytes(Encoding.UTF8.GetByteCount(json)).Concat(Encoding.UTF8.GetBytes(json)).ToArray();
-        int first = split ? frame.Length / 2 : frame.Length;
-        stream.Write(frame, 0, first);
-        stream.Flush();
-        Thread.Sleep(split ? 300 : 0);
+        byte[] message = Encoding.UTF8.GetBytes(json);
+        byte[] frame = BitConverter.GetBytes(message.Length).Concat(message).ToArray();
+        int first = split ? frame.Length / 2 : 0;
+        if (split)
+        {
+            stream.Write(frame, 0, first);
+            stream.Flush();
+            Thread.Sleep(300);
+        }
         stream.Write(frame, first, frame.Length - first);
         stream.Flush();
     }
