@@ -6,7 +6,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 command -v wine >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq wine64 >/dev/null; }
-for project in 003_GalneRen/GalneRen.csproj 001_GaltalixBrowser/GaltalixBrowser.csproj 004_CalbeRio/CalbeRio.csproj; do
+for project in GalneRen/GalneRen.csproj GaltalixBrowser/GaltalixBrowser.csproj CalbeRio/CalbeRio.csproj; do
   dotnet publish "$project" -c Release -r win-x64 --self-contained -o install -nologo -v q
 done
 python3 - "$@" <<'PY'
