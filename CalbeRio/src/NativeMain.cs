@@ -39,9 +39,9 @@ namespace CalbeRio
                 bool uploadToSumo = configs.UploadToSumo;
                 if (uploadToSumo)
                 {
-                    int userRecordIdleTimeInterval = 4;
+                    int expiresInDays = 4;
                     SumoLogger.CustomLogger.SetLogInterval(configs.LogInterval);
-                    SumoLogger.CustomLogger.UpdateConfig("ProcessLogsAssociatedWithUser", "CalbeRio", configs.ProxyServer, userRecordIdleTimeInterval);
+                    SumoLogger.CustomLogger.UpdateConfig("ProcessLogsAssociatedWithUser", "CalbeRio", configs.ProxyServer, expiresInDays);
                 }
 
                 IHost host = CreateHostBuilder(args);

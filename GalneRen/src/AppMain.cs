@@ -46,14 +46,14 @@ public class AppMain
             {
                 CustomLogger.SetGaltalixVersion(galtalixVersion);
                 CustomLogger.SetLogInterval(configurations.LogInterval);
-                int sumoConfigValue = 4;
-                CustomLogger.UpdateConfig("ProcessLog", "GalneRen", configurations.ProxyServer, sumoConfigValue);
+                int expiresInDays = 4;
+                CustomLogger.UpdateConfig("ProcessLog", "GalneRen", configurations.ProxyServer, expiresInDays);
                 logger.Debug("Logging reconfigured for uploading to sumologic");
             }
 
             // Helper browser cache folders are cleared before the server starts. The call is not
             // awaited, so deletion runs alongside startup.
-            FileSystemService.DeleteAllDirectoriesStartingWithAsync(CommonConstants.GCBABROWSER_CACHE_FOLDER, string.Empty);
+            FileSystemService.DeleteAllDirectoriesStartingWithAsync(CommonConstants.GALTALIX_BROWSER_CACHE_FOLDER, string.Empty);
             // Blocks until the host stops. Only then does the finally block run and log shutdown.
             GalneRen.Services.GaltalixServer.Start(configurations.CommunicationMode);
         }

@@ -116,21 +116,21 @@ public class GaltalixBrowserProcess : IGaltalixBrowserProcess
         }
 
         string protocol;
-        string badgerStandAddress;
+        string clientEndpoint;
         if (string.Equals(clientAddress, "::1"))
         {
             protocol = "TCPv6";
             // netstat writes IPv6 endpoints as "[::1]:port", so the address must be bracketed to
             // match.
-            badgerStandAddress = "[" + clientAddress + "]" + ":" + clientPort;
+            clientEndpoint = "[" + clientAddress + "]" + ":" + clientPort;
         }
         else
         {
             protocol = "TCP";
-            badgerStandAddress = clientAddress + ":" + clientPort;
+            clientEndpoint = clientAddress + ":" + clientPort;
         }
 
-        string netstatOutput = _netstatService.GetNetStatProcessOutput(protocol, badgerStandAddress);
+        string netstatOutput = _netstatService.GetNetStatProcessOutput(protocol, clientEndpoint);
         char[] delimiters = { '\r', '\n' };
         var outputLines = netstatOutput.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
         foreach (var outputLine in outputLines)
@@ -138,7 +138,7 @@ public class GaltalixBrowserProcess : IGaltalixBrowserProcess
             var lineParts = outputLine.Split(Array.Empty<char>(), StringSplitOptions.RemoveEmptyEntries);
             // Expects the five columns protocol, local, foreign, state and PID. Lines that netstat
             // -b adds with executable names have fewer columns and are skipped.
-            if (lineParts.Length == 5 && badgerStandAddress.Equals(lineParts[1]))
+            if (lineParts.Length == 5 && clientEndpoint.Equals(lineParts[1]))
             {
                 return Convert.ToInt32(lineParts[4]);
             }

@@ -88,7 +88,7 @@ namespace GalneRen.Services
                 logger.Error($"{ex}");
                 pipeServer.Dispose();
                 Session.UserIdToPipe.TryRemove(pipeMessageRequest.userId, out _);
-                _ = FileSystemService.DeleteAllDirectoriesStartingWithAsync(CommonConstants.GCBABROWSER_CACHE_FOLDER, pipeMessageRequest.userId);
+                _ = FileSystemService.DeleteAllDirectoriesStartingWithAsync(CommonConstants.GALTALIX_BROWSER_CACHE_FOLDER, pipeMessageRequest.userId);
             }
 
             // Return the response to the caller, if no response or timeout occurs, the response will be null.

@@ -46,7 +46,7 @@ namespace GalneRen.Services
                 logger.Warn($"Pipe for user {userId} not found in dictionary");
             }
             // Clean up the cache directory in a background task to avoid blocking the request
-            _ = FileSystemService.DeleteAllDirectoriesStartingWithAsync(CommonConstants.GCBABROWSER_CACHE_FOLDER, userId);
+            _ = FileSystemService.DeleteAllDirectoriesStartingWithAsync(CommonConstants.GALTALIX_BROWSER_CACHE_FOLDER, userId);
         }
     }
 }

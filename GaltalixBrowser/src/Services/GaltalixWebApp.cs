@@ -78,7 +78,7 @@ namespace GaltalixBrowser.Services
 
             var userId = Environment.GetEnvironmentVariable(CommonConstants.GALTALIX_USERID);
 
-            var EnableConsoleLogging = configurations.GaltalixBrowserConsoleLogs;
+            var enableConsoleLogging = configurations.GaltalixBrowserConsoleLogs;
             LogSeverity consoleLogSeverity = configurations.GaltalixBrowserConsoleLogLevel switch
             {
                 "Verbose" => LogSeverity.Verbose,
@@ -91,11 +91,11 @@ namespace GaltalixBrowser.Services
             var settings = new CefSettings()
             {
                 //Cache path
-                CachePath = System.IO.Path.Combine(Path.GetDirectoryName(Environment.ProcessPath), $"{CommonConstants.GCBABROWSER_CACHE_FOLDER}\\{userId}-{DateTime.Now:yyyyMMddHHmmssfff}"),
+                CachePath = System.IO.Path.Combine(Path.GetDirectoryName(Environment.ProcessPath), $"{CommonConstants.GALTALIX_BROWSER_CACHE_FOLDER}\\{userId}-{DateTime.Now:yyyyMMddHHmmssfff}"),
                 BrowserSubprocessPath = Environment.ProcessPath,
                 LogFile = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath), "logs\\GaltalixBrowser-" + userId + "-console.log"),
                 
-                LogSeverity = EnableConsoleLogging ? consoleLogSeverity : LogSeverity.Disable
+                LogSeverity = enableConsoleLogging ? consoleLogSeverity : LogSeverity.Disable
             };
             settings.CefCommandLineArgs.Add("disable-gpu");
             settings.CefCommandLineArgs.Add("in-process-gpu");

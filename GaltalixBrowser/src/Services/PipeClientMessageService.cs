@@ -57,8 +57,8 @@ namespace GaltalixBrowser.Services
             // polls IsConnected at 500 ms steps up to the configured timeout.
             Task.Factory.StartNew(() => pipeClient.Connect());
 
-            DateTime startTime = DateTime.Now.AddSeconds(CommonConstants.GCBABROWSER_PIPE_CLIENT_CONNECT_TIMEOUT_SECONDS);
-            while (DateTime.Now < startTime)
+            DateTime connectionTimeout = DateTime.Now.AddSeconds(CommonConstants.GALTALIX_BROWSER_PIPE_CLIENT_CONNECT_TIMEOUT_SECONDS);
+            while (DateTime.Now < connectionTimeout)
             {
                 if (pipeClient.IsConnected)
                 {
@@ -73,7 +73,7 @@ namespace GaltalixBrowser.Services
             // yields null and throws IOException.
             if (!pipeClient.IsConnected)
             {
-                logger.Error($"Connecting pipe client to pipe server timed out after {CommonConstants.GCBABROWSER_PIPE_CLIENT_CONNECT_TIMEOUT_SECONDS} seconds");
+                logger.Error($"Connecting pipe client to pipe server timed out after {CommonConstants.GALTALIX_BROWSER_PIPE_CLIENT_CONNECT_TIMEOUT_SECONDS} seconds");
             }
         }
 
@@ -191,10 +191,10 @@ namespace GaltalixBrowser.Services
 
             // If system goes to sleep, it affects pipe and pipe messages, so if ping message not received for
             // more than threshold time, then just exit the browser process and let the core start new instance
-            var timeDiffSeconds = (DateTime.UtcNow - lastPingReceived);
+            var timeSinceLastPing = DateTime.UtcNow - lastPingReceived;
             // For example, a ping arriving 6 minutes after the previous one requests a restart,
             // regardless of web app state.
-            if (timeDiffSeconds.TotalMinutes >= NO_PING_THRESHOLD_MINUTES)
+            if (timeSinceLastPing.TotalMinutes >= NO_PING_THRESHOLD_MINUTES)
             {
                 logger.Error($"Last ping received is more than {NO_PING_THRESHOLD_MINUTES} minutes, system might " +
                     $"have been in sleep mode. Exiting the galtalix browser process for userId: {UserId}");
@@ -267,10 +267,10 @@ namespace GaltalixBrowser.Services
             {
                 // If auth is set in GaltalixWebApp, disconnect webrtc; else if auth is loading,
                 // wait for processes to finish otherwise quit if not set
-                int maxWaitTimeInSeconds = 20;
+                int maxWaitIterations = 20;
                 // 20 iterations of 500 ms give about 10 seconds to wait for a pending login before
                 // giving up without disconnecting.
-                while (maxWaitTimeInSeconds-- > 0)
+                while (maxWaitIterations-- > 0)
                 {
                     if (!galtalixWebApp.IsAuthLoading && galtalixWebApp.IsWebrtcSdkActive(UserId))
                     {

@@ -11,14 +11,14 @@ namespace GaltalixCommon.Models
         public static readonly string NATIVE_MESSAGING_PIPE_NAME = "calberio-messaging-pipe";
         public static readonly string GALTALIX_BROWSER_PROCESS_NAME = "GaltalixBrowser";
         public static readonly string CALBERIO_PROCESS_NAME = "CalbeRio";
-        public static readonly string GCBABROWSER_CACHE_FOLDER = "Cache";
+        public static readonly string GALTALIX_BROWSER_CACHE_FOLDER = "Cache";
         public static readonly string SESSION_TYPE_SCREEN_RECORDING = "screenRecording";
         public static readonly string SESSION_TYPE_LIVE_SCREEN_MONITORING = "liveScreenMonitoring";
         public static readonly string ARCHITECTURE_X86 = "x86";
         public static readonly string ARCHITECTURE_X64 = "x64";
         public static readonly int GALTALIX_IDLE_USER_SESSION_TIMEOUT_SECONDS = 120;
         public static readonly int GALTALIX_PIPE_SERVER_CONNECT_TIMEOUT_SECONDS = 20;
-        public static readonly int GCBABROWSER_PIPE_CLIENT_CONNECT_TIMEOUT_SECONDS = 10;
+        public static readonly int GALTALIX_BROWSER_PIPE_CLIENT_CONNECT_TIMEOUT_SECONDS = 10;
 
         /// <summary>
         /// Built-in trusted web origins. Configuration always adds to this list and can never

@@ -16,13 +16,13 @@ namespace GaltalixCommon.Services
 
         public static HttpClient CreateHttpClient()
         {
-            string ConfigProxyServer = Configurations.GetInstance().ProxyServer;
+            string configProxyServer = Configurations.GetInstance().ProxyServer;
             HttpClientHandler customHttpClientHandler = null;
             WebProxy webProxy = new WebProxy();
 
-            if (!String.IsNullOrWhiteSpace(ConfigProxyServer))
+            if (!String.IsNullOrWhiteSpace(configProxyServer))
             {
-                webProxy.Address = new Uri("http://" + ConfigProxyServer);
+                webProxy.Address = new Uri("http://" + configProxyServer);
             }
 
             if (webProxy.Address != null)
