@@ -62,7 +62,7 @@ namespace GaltalixBrowser
                     {
                         int expiresInDays = 4;
                         SumoLogger.CustomLogger.SetLogInterval(config.LogInterval);
-                        SumoLogger.CustomLogger.UpdateConfig("ProcessLogsAssociatedWithUser", "GaltalixBrowser", config.ProxyServer,expiresInDays);
+                        SumoLogger.CustomLogger.UpdateConfig("ProcessLogsAssociatedWithUser", GaltalixCommon.Models.CommonConstants.GALTALIX_BROWSER_PROCESS_NAME, config.ProxyServer,expiresInDays);
                     }
                     // The user id goes into an environment variable because GaltalixWebApp.Load reads
                     // it from there to name the cache folder and the console log file.
@@ -111,7 +111,7 @@ namespace GaltalixBrowser
                     // message.
                     NLog.ScopeContext.PushProperty("userId", args[0] ?? "");
                     logger.Info("Stopping GaltalixBrowser process for user");
-                    SumoLogger.CustomLogger.RemoveProcessAssociatedLogUser("GaltalixBrowser");
+                    SumoLogger.CustomLogger.RemoveProcessAssociatedLogUser(GaltalixCommon.Models.CommonConstants.GALTALIX_BROWSER_PROCESS_NAME);
                     NLog.ScopeContext.Clear();
                 }
                 NLog.LogManager.Shutdown();
