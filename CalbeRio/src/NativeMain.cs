@@ -36,12 +36,11 @@ namespace CalbeRio
                 // Sumo setup runs before the host starts so the worker's first uploads already see
                 // the interval and proxy.
                 Configurations configs = Configurations.GetInstance();
-                bool uploadToSumo = configs.UploadToSumo;
-                if (uploadToSumo)
+                if (configs.UploadToSumo)
                 {
                     int expiresInDays = 4;
                     SumoLogger.CustomLogger.SetLogInterval(configs.LogInterval);
-                    SumoLogger.CustomLogger.UpdateConfig("ProcessLogsAssociatedWithUser", "CalbeRio", configs.ProxyServer, expiresInDays);
+                    SumoLogger.CustomLogger.UpdateConfig("ProcessLogsAssociatedWithUser", GaltalixCommon.Models.CommonConstants.CALBERIO_PROCESS_NAME, configs.ProxyServer, expiresInDays);
                 }
 
                 IHost host = CreateHostBuilder(args);

@@ -72,7 +72,7 @@ public class SessionManagementController : ControllerBase
 
             // A domain is checked only when one is supplied; it must match the Origin host
             // exactly, with a case-sensitive comparison.
-            if (!string.IsNullOrWhiteSpace(domain) && domainFromOrigin.Equals(domain) == false)
+            if (!string.IsNullOrWhiteSpace(domain) && !domainFromOrigin.Equals(domain))
             {
                 _logger.LogInformation(
                     $"Login request received with an domain different from request's origin - domain:{domain}, domainFromOrigin:{domainFromOrigin}");

@@ -62,7 +62,7 @@ public class GaltalixBrowserProcess : IGaltalixBrowserProcess
         
         // Additional diagnostics when may help in troubleshooting GALTALIX-browser launch issues.       
         logger.Debug($"GaltalixBrowser Console Logs = {configurations.GaltalixBrowserConsoleLogs}");
-        if(configurations.GaltalixBrowserConsoleLogs == true)
+        if(configurations.GaltalixBrowserConsoleLogs)
         {
             // Check if the web-app url is reachable from the GalneRen process
             JObject versionResponse = GaltalixWebAppVersion.fetch(domain);

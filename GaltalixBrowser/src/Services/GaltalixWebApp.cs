@@ -141,9 +141,8 @@ namespace GaltalixBrowser.Services
                 var repo = e.ObjectRepository;
                 if (e.ObjectName == "screens")
                 {
-                    BindingOptions bindingOptions = BindingOptions.DefaultBinder;
                     repo.NameConverter = new CamelCaseJavascriptNameConverter();
-                    repo.Register("screens", new DisplayDevices(), options: bindingOptions);
+                    repo.Register("screens", new DisplayDevices(), options: BindingOptions.DefaultBinder);
                 }
             };
 

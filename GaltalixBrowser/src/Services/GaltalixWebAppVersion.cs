@@ -26,8 +26,7 @@ namespace GaltalixBrowser.Services
             {
                 // Calling .Result blocks the thread and wraps failures in an AggregateException.
                 // Malformed JSON throws a JsonReaderException.
-                JObject obj = JObject.Parse(client.GetStringAsync(GaltalixWebappVersionUrl).Result);
-                return obj;
+                return JObject.Parse(client.GetStringAsync(GaltalixWebappVersionUrl).Result);
             }
             catch (Exception e) when (e is TaskCanceledException || e is AggregateException || e is HttpRequestException || e is JsonReaderException)
             {
